@@ -34,7 +34,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         /// output order. Example: page 3 of 20 rows gives TOP 20 with 40 skipped; rows whose key
         /// appears among the first 40 are excluded by the null check.
         /// </summary>
-        protected const string PAGESQL = @"SELECT TOP {0} A.* FROM ({1}) A LEFT JOIN(SELECT TOP {2} ID FROM ({1}) A ORDER BY A.{3}) B ON A.{3} = B.{3} WHERE B.{3} IS NULL ORDER BY A.{4}";
+        protected const string PAGESQL = @"SELECT TOP {0} A.* FROM ({1}) A LEFT JOIN(SELECT TOP {2} {3} FROM ({1}) A ORDER BY A.{3}) B ON A.{3} = B.{3} WHERE B.{3} IS NULL ORDER BY A.{4}";
 
         protected const string PAGESQLTOTAL = @"/*SQL分页统计总行数*/ Select count(1) as 总行 From({0}) as CountTable";
 

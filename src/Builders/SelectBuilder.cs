@@ -78,8 +78,8 @@ namespace QWPlatform.SQLServerDataAccess.Builders
 
         public ISelectBuilder Where(string column, object val)
         {
-            // Builds "col=@col"; the parameter is stored under the bare column name, while OrWhere
-            // stores it with the "@" prefix.
+            // Builds "col=@col"; the parameter is stored under the bare column name, as OrWhere
+            // does.
             this.Where(string.Format("{0}=@{0}", column));
             this.Parameters(column, val);
             return this;
@@ -88,7 +88,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         public ISelectBuilder OrWhere(string column, object val)
         {
             this.OrWhere(string.Format("{0}=@{0}", column));
-            this.Parameters("@" + column, val);
+            this.Parameters(column, val);
             return this;
         }
 
@@ -339,7 +339,9 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         public void Dispose()
         {
             this.queryColumns.Clear();
-            this.where.Clear();
+            this.tables.Clear();
+            this.queryAndWhere.Clear();
+            this.parameters.Clear();
             this.queryOrWhere.Clear();
             this.groupByColumns.Clear();
             this.orderByColumns.Clear();

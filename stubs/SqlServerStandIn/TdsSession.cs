@@ -304,7 +304,7 @@ sealed class TdsSession
 
         using var command = new NpgsqlCommand(Translate(sql), pg, transaction);
         foreach (Parameter parameter in parameters)
-            command.Parameters.Add(new NpgsqlParameter(parameter.Name.TrimStart('@'), parameter.Value));
+            command.Parameters.Add(new NpgsqlParameter(parameter.Name, parameter.Value));
         int affected;
         using (NpgsqlDataReader reader = command.ExecuteReader())
         {
