@@ -464,7 +464,11 @@ namespace QWPlatform.SQLServerDataAccess.Provider
             lock (typeof(SqlServerHelper))
             {
                 if (_dependencyConnection == null)
+                {
                     _dependencyConnection = new SqlConnection(connectionString);
+                    // A SqlDependency made without options needs the listener started for its connection string.
+                    SqlDependency.Start(connectionString);
+                }
                 if (_dependencyConnection.State != ConnectionState.Open)
                     _dependencyConnection.Open();
                 // A table already registered returns false and adds no second dependency.

@@ -26,7 +26,7 @@ sealed class Broker
     /// <summary>A query sent with a notification request subscribes the table it reads.</summary>
     public void Subscribe(string table, string options, string message)
     {
-        Match service = Regex.Match(options, "service=([^;]+)", RegexOptions.IgnoreCase);
+        Match service = Regex.Match(options, "service=\"?([^;\"]+)", RegexOptions.IgnoreCase);
         lock (subscriptions) subscriptions.Add((table, service.Groups[1].Value, message));
     }
 

@@ -318,9 +318,7 @@ sealed class TdsSession
                     reader.GetValues(row);
                     rows.Add(row);
                 }
-                var columns = Enumerable.Range(0, reader.FieldCount)
-                    .Select(i => Column.For(reader.GetName(i), reader.GetFieldType(i), rows.Select(row => row[i]))).ToList();
-                Rows(reply, columns, rows, done);
+                Rows(reply, Columns(reader, rows), rows, done);
             } while (reader.NextResult());
             affected = reader.RecordsAffected;
         }
@@ -333,6 +331,13 @@ sealed class TdsSession
         }
         Match change = Regex.Match(sql, @"^\s*(?:/\*.*?\*/\s*)?(insert|update|delete)\s+(?:into\s+|from\s+)?([^\s(]+)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         if (change.Success) server.Broker.Changed(TableName(change.Groups[2].Value), change.Groups[1].Value.ToLowerInvariant());
+    }
+
+    static List<Column> Columns(NpgsqlDataReader reader, List<object[]> rows)
+    {
+        var schema = reader.GetColumnSchema();
+        return Enumerable.Range(0, reader.FieldCount)
+            .Select(i => Column.For(reader.GetName(i), reader.GetFieldType(i), schema[i].NumericScale, rows.Select(row => row[i]))).ToList();
     }
 
     static void Rows(TdsWriter reply, IList<Column> columns, List<object[]> rows, int done)
@@ -408,7 +413,7 @@ sealed class TdsSession
         using var command = new NpgsqlCommand("SELECT * FROM " + TableName(table) + " LIMIT 0", pg, transaction);
         List<Column> columns;
         using (NpgsqlDataReader reader = command.ExecuteReader())
-            columns = Enumerable.Range(0, reader.FieldCount).Select(i => Column.For(reader.GetName(i), reader.GetFieldType(i), Array.Empty<object>())).ToList();
+            columns = Columns(reader, new List<object[]>());
         Rows(reply, columns, new List<object[]>(), done);
 
         var collations = new[]

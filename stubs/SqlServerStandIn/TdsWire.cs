@@ -19,8 +19,11 @@ sealed class Column
 
     public bool Plp => Type == Xml || (Type == NVarChar || Type == VarBinary) && Length == 0xFFFF;
 
-    /// <summary>The SQL Server type that carries values of a PostgreSQL column read as this .NET type.</summary>
-    public static Column For(string name, Type type, IEnumerable<object> values)
+    /// <summary>
+    /// The SQL Server type that carries values of a PostgreSQL column read as this .NET type; a
+    /// numeric's scale is the declared one, else the largest of its values.
+    /// </summary>
+    public static Column For(string name, Type type, int? scale, IEnumerable<object> values)
     {
         var column = new Column { Name = name, Type = NVarChar, Length = 0xFFFF };
         if (type == typeof(byte)) (column.Type, column.Length) = (IntN, 1);
@@ -36,7 +39,7 @@ sealed class Column
         else if (type == typeof(decimal))
         {
             (column.Type, column.Length) = (DecimalN, 17);
-            column.Scale = (byte)values.OfType<decimal>().Select(d => (int)d.Scale).DefaultIfEmpty(0).Max();
+            column.Scale = (byte)(scale ?? values.OfType<decimal>().Select(d => (int)d.Scale).DefaultIfEmpty(0).Max());
         }
         return column;
     }
