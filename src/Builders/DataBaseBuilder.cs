@@ -164,19 +164,31 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         }
 
 
+        private DataTable QueryTable(string sql, params SqlParameter[] parameters)
+        {
+            try
+            {
+                return Provider.SqlServerHelper.ExecuteDataSet(this.sqlServerProvider.DBConnectionString, CommandType.Text, sql, parameters).Tables[0];
+            }
+            catch (Exception ex)
+            {
+                throw new DataAccessException("执行查询数据异常", sql, ex);
+            }
+        }
+
         public System.Data.DataTable GetALLTables()
         {
-            throw new NotImplementedException();
+            return QueryTable("SELECT TABLE_SCHEMA, TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' ORDER BY TABLE_NAME");
         }
 
         public System.Data.DataTable GetAllViews()
         {
-            throw new NotImplementedException();
+            return QueryTable("SELECT TABLE_SCHEMA, TABLE_NAME FROM INFORMATION_SCHEMA.VIEWS ORDER BY TABLE_NAME");
         }
 
         public System.Data.DataTable GetAllProcs()
         {
-            throw new NotImplementedException();
+            return QueryTable("SELECT ROUTINE_SCHEMA, ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_TYPE = 'PROCEDURE' ORDER BY ROUTINE_NAME");
         }
 
         public System.Data.DataTable GetPackages()
@@ -186,7 +198,8 @@ namespace QWPlatform.SQLServerDataAccess.Builders
 
         public System.Data.DataTable GetColumnByTabName(string tabName)
         {
-            throw new NotImplementedException();
+            return QueryTable("SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @tabName ORDER BY ORDINAL_POSITION",
+                new SqlParameter("@tabName", tabName));
         }
 
 
@@ -202,7 +215,17 @@ namespace QWPlatform.SQLServerDataAccess.Builders
 
         public IDataParameter[] GetProcedureParameter(string spName)
         {
-            throw new NotImplementedException();
+            DataTable dt = QueryTable("SELECT P.PARAMETER_NAME, P.PARAMETER_MODE FROM INFORMATION_SCHEMA.PARAMETERS P JOIN INFORMATION_SCHEMA.ROUTINES R"
+                + " ON R.SPECIFIC_SCHEMA = P.SPECIFIC_SCHEMA AND R.SPECIFIC_NAME = P.SPECIFIC_NAME WHERE R.ROUTINE_NAME = @spName ORDER BY P.ORDINAL_POSITION",
+                new SqlParameter("@spName", spName));
+            List<IDataParameter> parameters = new List<IDataParameter>();
+            foreach (DataRow row in dt.Rows)
+            {
+                string mode = row[1].ToString();
+                ParameterDirection direction = mode == "OUT" ? ParameterDirection.Output : mode == "INOUT" ? ParameterDirection.InputOutput : ParameterDirection.Input;
+                parameters.Add(new SqlParameter { ParameterName = row[0].ToString(), Direction = direction });
+            }
+            return parameters.ToArray();
         }
 
         public List<string> GetAllProcsIncodePackage()
