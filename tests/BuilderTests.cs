@@ -41,7 +41,7 @@ public class BuilderTests
         Assert.Equal(1, new InsertBuilder(Cs).Insert(table).Column("id", 3).Column("name", "c").Execute(trans));
         Assert.Equal(1, new UpdateBuilder(Cs).Update(table).Column("name", "y").Where("id", 1).Execute(trans));
         Assert.Equal(1, new DeleteBuilder(Cs).Delete(table).Where("id", 2).Execute(trans));
-        Assert.Equal(1, new SqlBuilder(Cs).SqlText("update " + table + " set name='x' where id=3").Execute(trans));
+        Assert.Equal(1, new SqlBuilder(Cs).SqlText("update " + table + " set name=@name where id=@id").Parameters("name", "x").Parameters("id", 3).Execute(trans));
         trans.CommitTrans();
         Assert.Equal("1y,3x", Names(table));
     }

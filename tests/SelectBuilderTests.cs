@@ -14,7 +14,8 @@ public class SelectBuilderTests
     static string SevenRows()
     {
         string table = StandIn.NewTable("code int, grp varchar(5)");
-        new SqlBuilder(Cs).SqlText("insert into " + table + " select g, case when g % 2 = 1 then 'x' else 'y' end from generate_series(1, 7) g").Execute();
+        new SqlBuilder(Cs).SqlText("insert into " + table + " select g, case when g % 2 = 1 then @odd else @even end from generate_series(1, 7) g")
+            .Parameters("odd", "x").Parameters("even", "y").Execute();
         return table;
     }
 
@@ -59,7 +60,7 @@ public class SelectBuilderTests
     public void One_builder_serves_two_different_queries_in_a_row()
     {
         string first = SevenRows(), second = SevenRows();
-        new SqlBuilder(Cs).SqlText("delete from " + second + " where code > 2").Execute();
+        new SqlBuilder(Cs).SqlText("delete from " + second + " where code > @code").Parameters("code", 2).Execute();
         var select = new SelectBuilder(Cs);
         Assert.Equal(new object[] { 5 }, Column(select.Columns("code").From(first).Where("code", 5).Select(), "code"));
         Assert.Equal(new object[] { 1, 2 }, Column(select.Columns("code").From(second).OrderBy("code").Select(), "code"));

@@ -12,7 +12,7 @@ public class SqlBuilderTests
     static string SevenRows()
     {
         string table = StandIn.NewTable("id int, name varchar(20)");
-        new SqlBuilder(Cs).SqlText("insert into " + table + " values (1,'a'),(2,'b'),(3,'c'),(4,'d'),(5,'e'),(6,'f'),(7,'g')").Execute();
+        new SqlBuilder(Cs).SqlText("insert into " + table + " select g, chr(96 + g) from generate_series(1, @count) g").Parameters("count", 7).Execute();
         return table;
     }
 
@@ -20,9 +20,9 @@ public class SqlBuilderTests
     public void Execute_runs_ddl_and_dml_and_counts_rows()
     {
         string table = StandIn.NewTable("id int, name varchar(20)");
-        Assert.Equal(2, new SqlBuilder(Cs).SqlText("insert into " + table + " values (1,'a'),(2,'b')").Execute());
+        Assert.Equal(2, new SqlBuilder(Cs).SqlText("insert into " + table + " values (@id,@name),(@id + 1,@name)").Parameters("id", 1).Parameters("name", "a").Execute());
         Assert.Equal(1, new SqlBuilder(Cs).SqlText("update " + table + " set name=@name where id=@id").Parameters("name", "z").Parameters("id", 2).Execute());
-        Assert.Equal("z", new SqlBuilder(Cs).SqlText("select name from " + table + " where id=2").Select<string>());
+        Assert.Equal("z", new SqlBuilder(Cs).SqlText("select name from " + table + " where id=@id").Parameters("id", 2).Select<string>());
     }
 
     [Fact]
