@@ -33,7 +33,7 @@ sealed class Column
         else if (type == typeof(bool)) (column.Type, column.Length) = (BitN, 1);
         else if (type == typeof(float)) (column.Type, column.Length) = (FltN, 4);
         else if (type == typeof(double)) (column.Type, column.Length) = (FltN, 8);
-        else if (type == typeof(DateTime) || type == typeof(DateOnly) || type == typeof(DateTimeOffset)) (column.Type, column.Length) = (DateTimeN, 8);
+        else if (type == typeof(DateTime) || type == typeof(DateOnly)) (column.Type, column.Length) = (DateTimeN, 8);
         else if (type == typeof(System.Guid)) (column.Type, column.Length) = (Guid, 16);
         else if (type == typeof(byte[])) column.Type = VarBinary;
         else if (type == typeof(decimal))
@@ -156,7 +156,7 @@ sealed class TdsWriter
                 Bytes(digits);
                 break;
             case Column.DateTimeN:
-                DateTime time = value switch { DateOnly d => d.ToDateTime(TimeOnly.MinValue), DateTimeOffset o => o.DateTime, _ => (DateTime)value };
+                DateTime time = value is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : (DateTime)value;
                 Byte(8);
                 Int((time.Date - Epoch).Days);
                 Int((int)Math.Min(Math.Round(time.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond), 25919999));
@@ -236,9 +236,7 @@ sealed class TdsReader
             case Column.BitN: return bytes[0] != 0;
             case Column.FltN: return bytes.Length == 4 ? BitConverter.ToSingle(bytes) : (object)BitConverter.ToDouble(bytes);
             case Column.DateTimeN:
-                return bytes.Length == 4
-                    ? Epoch.AddDays(BitConverter.ToUInt16(bytes)).AddMinutes(BitConverter.ToUInt16(bytes, 2))
-                    : Epoch.AddDays(BitConverter.ToInt32(bytes)).AddTicks((long)Math.Round(BitConverter.ToUInt32(bytes, 4) * TimeSpan.TicksPerSecond / 300.0));
+                return Epoch.AddDays(BitConverter.ToInt32(bytes)).AddTicks((long)Math.Round(BitConverter.ToUInt32(bytes, 4) * TimeSpan.TicksPerSecond / 300.0));
             case Column.Guid: return new Guid(bytes);
             case Column.DecimalN:
             case Column.NumericN:
