@@ -9,6 +9,9 @@ public class BuilderTests
 {
     static readonly string Cs = StandIn.ConnectionString;
 
+    /// <summary>A pool of one: a transaction that keeps its connection makes the next one time out.</summary>
+    static readonly string OneConnection = Cs + "Max Pool Size=1;Connect Timeout=3;Application Name=transactions;";
+
     static string Names(string table) =>
         string.Join(",", new SqlBuilder(Cs).SqlText("select id, name from " + table + " order by id").Select()
             .Rows.Cast<System.Data.DataRow>().Select(r => r["id"] + r["name"].ToString()));
@@ -47,20 +50,28 @@ public class BuilderTests
     }
 
     [Fact]
-    public void Rollback_drops_the_rows_and_a_save_point_keeps_what_came_before_it()
+    public void Rollback_or_Dispose_drops_the_rows_and_a_save_point_keeps_what_came_before_it()
     {
         string table = TwoRows();
-        var trans = new Transaction(Cs).BeginTrans();
+        var trans = new Transaction(OneConnection).BeginTrans();
         new InsertBuilder(Cs).Insert(table).Column("id", 3).Column("name", "c").Execute(trans);
         trans.Rollback();
         Assert.Equal("1a,2b", Names(table));
 
-        trans = new Transaction(Cs).BeginTrans();
+        trans = new Transaction(OneConnection).BeginTrans();
         new InsertBuilder(Cs).Insert(table).Column("id", 3).Column("name", "c").Execute(trans);
         trans.SavePoint("p1");
         new DeleteBuilder(Cs).Delete(table).Where("id", 1).Execute(trans);
         trans.Rollback("p1");
         trans.CommitTrans();
         Assert.Equal("1a,2b,3c", Names(table));
+
+        // Disposed before commit or rollback: the insert is rolled back.
+        using (var pending = new Transaction(OneConnection))
+        {
+            new InsertBuilder(Cs).Insert(table).Column("id", 4).Column("name", "d").Execute(pending.BeginTrans());
+        }
+        Assert.Equal("1a,2b,3c", Names(table));
+        new Transaction(OneConnection).BeginTrans().Rollback();
     }
 }

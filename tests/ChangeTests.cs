@@ -39,6 +39,11 @@ public class ChangeTests
 
         new InsertBuilder(Cs).Insert(table).Column("id", 1).Execute();
         Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
+        // The dependency fires once; registering the table again watches the next change.
+        changed.Reset();
+        Assert.True(database.RegisterDependencyTable(table));
+        new InsertBuilder(Cs).Insert(table).Column("id", 2).Execute();
+        Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
         Assert.True(database.UnRegisterDependencyTable(table));
         Assert.False(database.UnRegisterDependencyTable(table));
     }

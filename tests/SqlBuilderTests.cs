@@ -49,11 +49,17 @@ public class SqlBuilderTests
         string table = SevenRows();
         Assert.Equal(7L, new SqlBuilder(Cs).SqlText("select count(*) from " + table).Select<long>());
         Assert.True(new SqlBuilder(Cs).SqlText("select 1 from " + table + " where id=@id").Parameters("id", 7).Exists());
-        Assert.False(new SqlBuilder(Cs).SqlText("select 1 from " + table + " where id=@id").Parameters("id", 8).Exists());
+        // A pool of one: a reader left open after no row would make the second call time out.
+        var onePooled = new SqlBuilder(Cs + "Max Pool Size=1;Connect Timeout=3;Application Name=exists;");
+        Assert.False(onePooled.SqlText("select 1 from " + table + " where id=@id").Parameters("id", 8).Exists());
+        Assert.False(onePooled.SqlText("select 1 from " + table + " where id=@id").Parameters("id", 9).Exists());
         var names = new List<string>();
-        using (var reader = new SqlBuilder(Cs).SqlText("select name from " + table + " where id<=@id order by id").Parameters("id", 3).DataReader())
+        var builder = new SqlBuilder(Cs);
+        using (var reader = builder.SqlText("select name from " + table + " where id<=@id order by id").Parameters("id", 3).DataReader())
             while (reader.Read()) names.Add(reader.GetString(0));
         Assert.Equal(new[] { "a", "b", "c" }, names);
+        // The builder starts afresh after DataReader, so the new value of @id is taken.
+        Assert.Equal("e", builder.SqlText("select name from " + table + " where id=@id").Parameters("id", 5).Select<string>());
     }
 
     [Fact]

@@ -175,7 +175,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
 
                 case DbType.Guid:
                     //Unique identifier 数据类型的值(唯一值类型： 包括十六进制数字和短划线的特殊数据类型，该数据类型在整个世界范围内具有唯一性)
-                    paramerDbType = SqlDbType.VarChar;
+                    paramerDbType = SqlDbType.UniqueIdentifier;
                     break;
 
                 case DbType.Int16:
@@ -287,10 +287,11 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         {
             if (sqlServerTrans != null)
             {
-                sqlServerTrans.Commit();
                 // The transaction's connection is closed after commit, so this transaction cannot
-                // be used again.
-                sqlServerTrans.Connection.Close();
+                // be used again; it is taken first, as Connection is null once committed.
+                SqlConnection conn = sqlServerTrans.Connection;
+                sqlServerTrans.Commit();
+                conn.Close();
             }
         }
 

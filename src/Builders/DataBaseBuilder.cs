@@ -16,8 +16,9 @@ namespace QWPlatform.SQLServerDataAccess.Builders
     public class DataBaseBuilder : BuilderBase, IDataBaseBuilder
     {
         /// <summary>
-        /// The first instance reads the server clock at once; the latest instance becomes the one
-        /// used for periodic resyncs.
+        /// The first instance reads the server clock at once; the latest instance made with a
+        /// connection string becomes the one used for periodic resyncs. This one has none, so it
+        /// never takes them over.
         /// </summary>
         public DataBaseBuilder()
         {
@@ -25,7 +26,6 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             {
                 SetDBTimeToApp();
             }
-            utilsBuider = this;
         }
 
         public DataBaseBuilder(string conStr)

@@ -169,8 +169,8 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             this.BuilderSqlAndParameters(out sql, out totalSql, out parameters);
             try
             {
-                // The total count runs only for paged queries; an unpaged Select(out total)
-                // returns the count left in _page_total, not a fresh one.
+                // The total count runs only for paged queries; unpaged, it is the number of rows
+                // returned.
                 if (this.pageSize > 0 && this.startPage > 0)
                 {
                     if (this.UseTotalPageCount)
@@ -179,6 +179,10 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                     }
                 }
               dynamic dt =this.QueryTable(sql, parameters);
+              if (!(this.pageSize > 0 && this.startPage > 0))
+              {
+                  this._page_total = dt == null ? 0 : dt.Rows.Count;
+              }
               return dt;
             }
             catch (Exception ex)
@@ -200,6 +204,8 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             SqlParameter[] parameters;
 
             this.BuilderSqlAndParameters(out sql, out totalSql, out parameters);
+            // Built, so the builder's state is cleared for the next query.
+            this.Dispose();
             object val = this.ExecuteScalar(sql, parameters);
             if (val != null && val != DBNull.Value)
             {
@@ -225,6 +231,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             string totalSql = String.Empty;
             SqlParameter[] parameters;
             this.BuilderSqlAndParameters(out sql, out totalSql, out parameters);
+            this.Dispose();
             // Loads the full result into a table just to test for at least one row.
             DataTable dt = this.QueryTable(sql, parameters);
             if (dt != null && dt.Rows.Count > 0)
@@ -241,15 +248,22 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             SqlParameter[] parameters = null;
 
             this.BuilderSqlAndParameters(out sql, out totalSql, out parameters);
-            // The total is computed whenever requested, even when no paging is set.
-            if (this.UseTotalPageCount)
+            try
             {
-                this._page_total = this.SelectScalr(totalSql, parameters);
-            }
+                // The total is computed whenever requested, even when no paging is set.
+                if (this.UseTotalPageCount)
+                {
+                    this._page_total = this.SelectScalr(totalSql, parameters);
+                }
 
-            // The reader is returned open; the caller owns it and must close it. This path does
-            // not clear the builder's state.
-            return Provider.SqlServerHelper.ExecuteReader(this.sqlServerProvider.DBConnectionString, CommandType.Text, sql, parameters);
+                // The reader is returned open; the caller owns it and must close it. The builder's
+                // state is cleared.
+                return Provider.SqlServerHelper.ExecuteReader(this.sqlServerProvider.DBConnectionString, CommandType.Text, sql, parameters);
+            }
+            finally
+            {
+                this.Dispose();
+            }
         }
         #endregion
 

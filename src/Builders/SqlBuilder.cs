@@ -141,7 +141,13 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                         this._page_total = this.SelectScalr(totalSql, para);
                     }
                 }
-                return this.QueryTable(sql, para);
+                DataTable dt = this.QueryTable(sql, para);
+                if (!isPage)
+                {
+                    // Unpaged, every row is returned, so the total is their count.
+                    this._page_total = dt == null ? 0 : dt.Rows.Count;
+                }
+                return dt;
             }
             catch (Exception ex)
             {
@@ -194,11 +200,15 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             try
             {
                 var reader = Provider.SqlServerHelper.ExecuteReader(this.sqlServerProvider.DBConnectionString, CommandType.Text, this.sqlText, para);
-                // The reader is closed only when a row is found.
+                // The reader is closed, and with it its connection, whether or not a row is found.
                 if (reader != null && reader.Read())
                 {
                     reader.Close();
                     return true;
+                }
+                if (reader != null)
+                {
+                    reader.Close();
                 }
                 return false;
             }
@@ -260,13 +270,20 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             this.BuilderSQL(out totalSql, out sql);
             SqlParameter[] parameters = this.GetSelectParameters();
 
-            if (this.UseTotalPageCount)
+            try
             {
-                this._page_total = this.SelectScalr(totalSql, parameters);
-            }
+                if (this.UseTotalPageCount)
+                {
+                    this._page_total = this.SelectScalr(totalSql, parameters);
+                }
 
-            // The reader stays open for the caller to close, and this path does not clear state.
-            return Provider.SqlServerHelper.ExecuteReader(this.sqlServerProvider.DBConnectionString, CommandType.Text, sql, parameters);
+                // The reader stays open for the caller to close; the builder's state is cleared.
+                return Provider.SqlServerHelper.ExecuteReader(this.sqlServerProvider.DBConnectionString, CommandType.Text, sql, parameters);
+            }
+            finally
+            {
+                this.Dispose();
+            }
         }
 
         #region Dispose

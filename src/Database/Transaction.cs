@@ -52,12 +52,13 @@ namespace QWPlatform.SQLServerDataAccess.Database
         {
             if (trans != null)
             {
-                trans.Commit();
                 // The connection was created by CreateTransaction and is owned here, so it is
-                // closed after commit.
-                if (trans.Connection != null && trans.Connection.State == ConnectionState.Open)
+                // closed after commit; trans.Connection is null once the transaction completes.
+                SqlConnection conn = trans.Connection;
+                trans.Commit();
+                if (conn != null && conn.State == ConnectionState.Open)
                 {
-                    trans.Connection.Close();
+                    conn.Close();
                 }
             }
         }
@@ -66,9 +67,13 @@ namespace QWPlatform.SQLServerDataAccess.Database
         {
             if (trans != null)
             {
-                // Unlike CommitTrans, rollback leaves the connection open; Dispose then commits on
-                // an open connection.
+                // As in CommitTrans, the owned connection is closed once the transaction completes.
+                SqlConnection conn = trans.Connection;
                 trans.Rollback();
+                if (conn != null && conn.State == ConnectionState.Open)
+                {
+                    conn.Close();
+                }
             }
         }
 
@@ -102,11 +107,11 @@ namespace QWPlatform.SQLServerDataAccess.Database
         {
             if (trans != null)
             {
-                // Disposing with the connection still open commits any pending work rather than
-                // rolling it back.
+                // Disposing before commit or rollback rolls the pending work back and closes the
+                // connection.
                 if (trans.Connection != null && trans.Connection.State == ConnectionState.Open)
                 {
-                    trans.Commit();
+                    this.Rollback();
                 }
                 trans.Dispose();
             }

@@ -236,8 +236,9 @@ namespace QWPlatform.SQLServerDataAccess.Provider
                     //执行sql语句
                     dataAdapter.Fill(dataSet);
 
-                    // Parameters are not cleared here, so they remain attached to this command
-                    // after the call.
+                    // Cleared as in the other calls, so the caller's parameters can join another
+                    // command.
+                    cmd.Parameters.Clear();
                     SqlManager.Update(executeGuid, watch);
                     return dataSet;
 
@@ -459,8 +460,8 @@ namespace QWPlatform.SQLServerDataAccess.Provider
         public static bool RegisterDependencyTable(string connectionString, string tabName)
         {
             if (string.IsNullOrEmpty(tabName)) throw new ArgsException("表名称为空值", "注册依赖表");
-            // The lock covers creating and opening the shared connection and the duplicate check;
-            // the registration after it runs outside the lock.
+            // The lock covers the shared connection, the duplicate check and the registration, so
+            // no other registration or UnRegisterDependencyTable uses the connection meanwhile.
             lock (typeof(SqlServerHelper))
             {
                 if (_dependencyConnection == null)
@@ -471,31 +472,32 @@ namespace QWPlatform.SQLServerDataAccess.Provider
                 }
                 if (_dependencyConnection.State != ConnectionState.Open)
                     _dependencyConnection.Open();
-                // A table already registered returns false and adds no second dependency.
-                if (_sqlDependencyPool.ContainsKey(tabName))
+                // A table registered and not yet changed returns false and adds no second
+                // dependency; once its one-shot dependency has fired, it can be registered again.
+                SqlDependency registered;
+                if (_sqlDependencyPool.TryGetValue(tabName, out registered) && !registered.HasChanges)
                     return false;
 
+                // The table name is put straight into the SQL text, not passed as a parameter, so it
+                // must be a plain table name.
+                string strSql = string.Format("select 1 from {0}", tabName);
+
+                SqlCommand cmd = new SqlCommand(strSql, _dependencyConnection);
+                cmd.CommandTimeout = SqlManager.ExeCommandTimeout;
+                // The dependency must be attached before the command runs, because the notification
+                // subscription is made when the command is executed.
+                SqlDependency dep = new SqlDependency(cmd);
+                dep.OnChange += new OnChangeEventHandler(Dep_OnChange);
+                cmd.ExecuteScalar();
+                _sqlDependencyPool[tabName] = dep;
             }
-
-            // The table name is put straight into the SQL text, not passed as a parameter, so it
-            // must be a plain table name.
-            string strSql = string.Format("select 1 from {0}", tabName);
-
-            SqlCommand cmd = new SqlCommand(strSql, _dependencyConnection);
-            cmd.CommandTimeout = SqlManager.ExeCommandTimeout;
-            // The dependency must be attached before the command runs, because the notification
-            // subscription is made when the command is executed.
-            SqlDependency dep = new SqlDependency(cmd);
-            dep.OnChange += new OnChangeEventHandler(Dep_OnChange);
-            cmd.ExecuteScalar();
-            _sqlDependencyPool.TryAdd(tabName, dep);
 
             return true;
         }
 
         /// <summary>
         /// SqlDependency fires once per registration; after this event the entry stays in the pool
-        /// without an active subscription.
+        /// without an active subscription until the table is registered again.
         /// </summary>
         static void Dep_OnChange(object sender, SqlNotificationEventArgs e)
         {
