@@ -114,7 +114,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         /// </summary>
         /// <param name="dbType"></param>
         /// <returns></returns>
-        protected SqlDbType ConvertToOracleDBType(DbType dbType)
+        protected SqlDbType ConvertToSqlDbType(DbType dbType)
         {
             // Types not handled below, including AnsiString and String, stay NVarChar.
             SqlDbType paramerDbType = SqlDbType.NVarChar;
