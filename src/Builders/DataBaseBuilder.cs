@@ -39,7 +39,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
             utilsBuider = this;
         }
 
-        private static readonly object locker1 = new object();
+        private static readonly object dbtimeLocker = new object();
         public DateTime GetDateTime
         {
             get
@@ -61,7 +61,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                 while (true)
                 {
                     Thread.Sleep(new TimeSpan(0,0,1));
-                    lock (locker1)
+                    lock (dbtimeLocker)
                     {
                         _dbtime =_dbtime.AddSeconds(1);
                     }
@@ -101,7 +101,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                     object obj = ExecuteScalar("select GETDATE()");
                     if (obj != null && obj != DBNull.Value)
                     {
-                        lock (locker1)
+                        lock (dbtimeLocker)
                         {
                             _dbtime = (DateTime)obj;
                         }
