@@ -98,13 +98,10 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         public DataTable Select(bool useCache, int hourTime)
         {
             int startIndex = 0;
-            int endIndex = 0;
             bool isPage = false;
             if (this.startPage > 0 && this.pageSize > 0)
             {
-                // For example, page 2 of 10 gives rows 10 to 20; endIndex is computed but not used
-                // in the SQL.
-                endIndex = this.startPage * this.pageSize;
+                // For example, page 2 of 10 skips the first 10 rows.
                 startIndex = (this.startPage - 1) * this.pageSize;
                 isPage = true;
             }
@@ -124,7 +121,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                 }
                 // The raw text is embedded as a subquery, so it must be valid inside the paging
                 // template.
-                sql = string.Format(PAGESQL, this.pageSize, this.sqlText, (this.startPage - 1)*  this.pageSize, this.pageColumnName, orderstr);
+                sql = string.Format(PAGESQL, this.pageSize, this.sqlText, startIndex, this.pageColumnName, orderstr);
                 // The count query wraps the same raw text and uses the same parameters.
                 totalSql = string.Format(PAGESQLTOTAL, this.sqlText);
             }
@@ -171,7 +168,6 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         public T Select<T>()
         {
             SqlParameter[] para = this.GetSelectParameters();
-            int i = para.GetHashCode();
             try
             {
                 object val = Provider.SqlServerHelper.ExecuteScalar(this.sqlServerProvider.DBConnectionString, CommandType.Text, this.sqlText, para);
@@ -196,7 +192,6 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         public bool Exists()
         {
             SqlParameter[] para = this.GetSelectParameters();
-            int i = para.GetHashCode();
             try
             {
                 var reader = Provider.SqlServerHelper.ExecuteReader(this.sqlServerProvider.DBConnectionString, CommandType.Text, this.sqlText, para);
@@ -311,15 +306,12 @@ namespace QWPlatform.SQLServerDataAccess.Builders
         private void BuilderSQL(out string totalSql, out string sql)
         {
             int startIndex = 0;
-            int endIndex = 0;
             bool isPage = false;
             if (this.startPage > 0 && this.pageSize > 0)
             {
-                endIndex = this.startPage * this.pageSize;
                 startIndex = (this.startPage - 1) * this.pageSize;
                 isPage = true;
             }
-            IDataParameter[] para = this.GetSelectParameters();
             if (isPage)
             {
                 string orderstr = this.pageColumnName;
@@ -331,7 +323,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                 {
                     orderstr = pageColumnName;
                 }
-                sql = string.Format(PAGESQL, this.pageSize, this.sqlText, (this.startPage - 1)*  this.pageSize, this.pageColumnName, orderstr);
+                sql = string.Format(PAGESQL, this.pageSize, this.sqlText, startIndex, this.pageColumnName, orderstr);
                 totalSql = string.Format(PAGESQLTOTAL, this.sqlText);
             }
             else
