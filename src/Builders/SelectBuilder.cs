@@ -178,7 +178,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                         this._page_total = this.SelectScalr(totalSql, parameters);
                     }
                 }
-              dynamic dt =this.QueryTable(sql, parameters);
+              DataTable dt =this.QueryTable(sql, parameters);
               if (!(this.pageSize > 0 && this.startPage > 0))
               {
                   this._page_total = dt == null ? 0 : dt.Rows.Count;
@@ -213,8 +213,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                 {
                     // ChangeType converts between convertible types, e.g. an Int32 count into
                     // long; an empty or DBNull result gives default(T).
-                    var obj = System.Convert.ChangeType(val, typeof(T));
-                    return (T)obj;
+                    return (T)System.Convert.ChangeType(val, typeof(T));
                 }
                 catch (Exception ex)
                 {
