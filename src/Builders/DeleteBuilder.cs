@@ -103,8 +103,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                     {
                         throw new Exception("转换SqlServer事务错误");
                     }
-                    var result = QWPlatform.SQLServerDataAccess.Provider.SqlServerHelper.ExecuteNonQuery(sqlServerTrans, CommandType.Text, sql, parameters);
-                    return result;
+                    return QWPlatform.SQLServerDataAccess.Provider.SqlServerHelper.ExecuteNonQuery(sqlServerTrans, CommandType.Text, sql, parameters);
                 }
             }
             catch (Exception e)

@@ -105,8 +105,7 @@ namespace QWPlatform.SQLServerDataAccess.Builders
                         throw new Exception("转换Sqlserver事务错误");
                     }
 
-                    int num = QWPlatform.SQLServerDataAccess.Provider.SqlServerHelper.ExecuteNonQuery(sqlServerTrans, CommandType.Text, sql, parameters);
-                    return num;
+                    return QWPlatform.SQLServerDataAccess.Provider.SqlServerHelper.ExecuteNonQuery(sqlServerTrans, CommandType.Text, sql, parameters);
                 }
 
             }

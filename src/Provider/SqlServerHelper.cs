@@ -514,7 +514,7 @@ namespace QWPlatform.SQLServerDataAccess.Provider
                 if (_sqlDependencyPool.ContainsKey(tabName) == false)
                     return false;
                 SqlDependency dep;
-                bool result = _sqlDependencyPool.TryRemove(tabName, out dep);
+                _sqlDependencyPool.TryRemove(tabName, out dep);
                 // The shared connection is closed only when the last watched table is removed.
                 if (_sqlDependencyPool.Count == 0)
                 {
